@@ -1,0 +1,153 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Drawing.Drawing2D;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Ionic.Zip;
+using System.Threading;
+using System.Windows.Forms;
+using System.Reflection;
+using System.Resources;
+
+namespace ZennoRix.Tools
+{
+    public partial class UpdateForm : Form 
+    {
+        private WebClient client = new WebClient();
+        private Label lblProgressPercentage;
+        private ProgressBar progressBar;
+        private string _updateURL;
+        private string _zipPath;
+        private bool requestClose = false;
+        private bool isError = false;
+        public static event EventHandler OnMachCloseRequest = null;
+        private CustomComponentRM m_rm;
+        public ResourceManager GetRM
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get { return m_rm; }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public UpdateForm(Assembly calling_ass)
+        {
+            m_rm = new CustomComponentRM(calling_ass, typeof(HI8Default).Assembly, typeof(HI8Default));
+            _updateURL = "http://updates.example/update.zip";
+            _zipPath = Path.GetTempPath() + "cyan_update.zip";
+
+            parseJSON();
+
+            InitializeComponent();
+            client.DownloadFileCompleted += new AsyncCompletedEventHandler(Completed);
+            client.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(ProgressChanged);
+            isError = false;
+
+            this.Load += new EventHandler(CloseWindow);
+
+            this.FormClosing += new FormClosingEventHandler(OnCloseWindow);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void OnCloseWindow(object o, FormClosingEventArgs p)
+        {
+            if (p.CloseReason != CloseReason.UserClosing) return;
+
+            if (isError) return; 
+
+            requestClose = true;
+
+            client.CancelAsync();
+
+            MessageBox.Show(m_rm.GetString("WAIT_UNTIL_COMPLETES"), m_rm.GetString("NOTIFY"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void CloseWindow(object o, EventArgs p)
+        {
+            client.DownloadFileAsync(new Uri(_updateURL), _zipPath);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ProgressChanged(object o, DownloadProgressChangedEventArgs p)
+        {
+            progressBar.Value = p.ProgressPercentage;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Completed(object o, AsyncCompletedEventArgs p)
+        {
+            if (p.Error != null)
+            {
+                isError = true;
+                if (requestClose) return;
+                MessageBox.Show(m_rm.GetString("CON_ERROR"), m_rm.GetString("FAILED"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                this.Close();
+                return;
+            }
+
+            if (!File.Exists(_zipPath))
+            {
+                this.Close();
+                return;
+            }
+
+            try
+            {
+                string root = Path.GetTempPath();
+
+                using (ZipFile zip = ZipFile.Read(_zipPath))
+                {
+                    zip.ExtractAll(root, ExtractExistingFileAction.OverwriteSilently);
+                }
+
+                string[] ret = Directory.GetFiles(root,"launcher.exe");
+                if (ret.Length > 0 && ret[0].EndsWith("launcher.exe"))
+                {
+
+                    Process.Start(ret[0]);
+                    Thread.Sleep(200);
+                    RaiseCloseRequest(this, null);
+                }
+
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, m_rm.GetString("FATAL_PROBLEM"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+
+            this.Close();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void InitializeComponent()
+        {
+            ComponentResourceManager resources = m_rm;
+            this.progressBar = new ProgressBar();
+            this.lblProgressPercentage = new Label();
+            this.SuspendLayout();
+            resources.ApplyResources(this.progressBar, "progressBar");
+            this.progressBar.Name = "progressBar";
+            resources.ApplyResources(this.lblProgressPercentage, "lblProgressPercentage");
+            this.lblProgressPercentage.Name = "lblProgressPercentage";
+            resources.ApplyResources(this, "$this");
+            this.Controls.Add(this.lblProgressPercentage);
+            this.Controls.Add(this.progressBar);
+            this.MaximizeBox = false;
+            this.Name = "UpdateForm";
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void RaiseCloseRequest(object o, EventArgs p)
+        {
+            if (OnMachCloseRequest != null)
+            {
+                OnMachCloseRequest(o, p);
+            }
+        }
+    }
+}
