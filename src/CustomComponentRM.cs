@@ -12,6 +12,21 @@ namespace ZennoRix.Tools {
         private System.Type resourceType;
 
         /// <summary>
+        /// Creates the resource manager on the primary (calling) assembly, with a rescue assembly
+        /// </summary>
+        /// <param name="primary">assembly whose resources are used when it has them</param>
+        /// <param name="rescue">assembly used when the primary has no resources</param>
+        /// <param name="t">type whose name and namespace name the resources</param>
+        public CustomComponentRM(System.Reflection.Assembly primary, System.Reflection.Assembly rescue, System.Type t)
+            : base(t) {
+            primaryAssembly = primary;
+            rescueAssembly = rescue;
+            resourceType = t;
+            MainAssembly = primaryAssembly;
+            CheckResourcesAvailable();
+        }
+
+        /// <summary>
         /// Switches to the rescue (selected) assembly when resource strings cannot be read
         /// </summary>
         private void CheckResourcesAvailable() {

@@ -7,6 +7,7 @@ using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Ionic.Zip;
+using Newtonsoft.Json.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using System.Reflection;
@@ -48,6 +49,17 @@ namespace ZennoRix.Tools
             this.Load += new EventHandler(CloseWindow);
 
             this.FormClosing += new FormClosingEventHandler(OnCloseWindow);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void parseJSON()
+        {
+            string jsonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.json");
+            if (!File.Exists(jsonPath)) return;
+
+            JObject settings = JObject.Parse(File.ReadAllText(jsonPath));
+            _updateURL = (string)settings["updateURL"] ?? _updateURL;
+            _zipPath = (string)settings["zipPath"] ?? _zipPath;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
