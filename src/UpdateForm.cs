@@ -67,7 +67,7 @@ namespace ZennoRix.Tools
         {
             if (p.CloseReason != CloseReason.UserClosing) return;
 
-            if (isError) return; 
+            if (isError || !client.IsBusy) return; 
 
             requestClose = true;
 
