@@ -36,7 +36,7 @@ namespace ZennoRix.Tools
         public UpdateForm(Assembly calling_ass)
         {
             m_rm = new CustomComponentRM(calling_ass, typeof(HI8Default).Assembly, typeof(HI8Default));
-            _updateURL = "http://updates.example/update.zip";
+            _updateURL = "https://updates.example/update.zip";
             _zipPath = Path.GetTempPath() + "cyan_update.zip";
 
             parseJSON();
@@ -91,7 +91,9 @@ namespace ZennoRix.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Completed(object o, AsyncCompletedEventArgs p)
         {
-            if (p.Error != null)
+            // launcher.exe is started as it comes, so only an update fetched over HTTPS, which can't
+            // be altered on the way, is unpacked; one over plain HTTP fails as a download error.
+            if (p.Error != null || new Uri(_updateURL).Scheme != Uri.UriSchemeHttps)
             {
                 isError = true;
                 if (requestClose) return;

@@ -2,11 +2,15 @@ using System;
 using System.CodeDom.Compiler;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Ionic.Zip;
@@ -75,14 +79,20 @@ namespace ZennoRix.Tools.Tests {
             string mark = Path.Combine(workDir, "launcher-ran");
             string zipPath = Path.Combine(workDir, "downloaded.zip");
             string url;
+            X509Certificate2 certificate = MakeCertificate();
+            TcpListener server = Serve(ZipWithLauncher(mark), certificate, out url);
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, chain, errors) => c.GetCertHashString() == certificate.GetCertHashString();
             List<string> boxes;
-            using (HttpListener server = Serve(ZipWithLauncher(mark), out url)) {
+            try {
                 WriteSettings(url, zipPath);
                 boxes = RunAnswering("Yes", () => {
                     UpdReleaseManager manager = new UpdReleaseManager(typeof(UpdateTests).Assembly);
                     manager.UpdReleaseNeeded(DateTime.Now, 0);
                     Application.Run(manager.GetUpdForm);
                 });
+            } finally {
+                ServicePointManager.ServerCertificateValidationCallback = null;
+                server.Stop();
             }
 
             Assert.Single(boxes);
@@ -96,8 +106,23 @@ namespace ZennoRix.Tools.Tests {
         }
 
         [Fact]
+        public void UpdateOverPlainHttpShowsFailedAndIsNotStarted() {
+            string url;
+            TcpListener server = Serve(ZipWithLauncher(Path.Combine(workDir, "launcher-ran")), null, out url);
+            WriteSettings(url, Path.Combine(workDir, "downloaded.zip"));
+            UpdateForm form = null;
+            List<string> boxes = RunAnswering("OK", () => {
+                form = new UpdReleaseManager(typeof(UpdateTests).Assembly).GetUpdForm;
+                Application.Run(form);
+            });
+            server.Stop();
+            Assert.Equal(new[] { form.GetRM.GetString("FAILED") }, boxes);
+            Assert.Equal(0, closeRequests);
+        }
+
+        [Fact]
         public void DownloadErrorShowsFailedAndClosesTheWindow() {
-            WriteSettings("http://127.0.0.1:" + FreePort() + "/update.zip", Path.Combine(workDir, "update.zip"));
+            WriteSettings("https://127.0.0.1:" + FreePort() + "/update.zip", Path.Combine(workDir, "update.zip"));
             UpdateForm form = null;
             List<string> boxes = RunAnswering("OK", () => {
                 form = new UpdReleaseManager(typeof(UpdateTests).Assembly).GetUpdForm;
@@ -172,19 +197,45 @@ namespace ZennoRix.Tools.Tests {
             }
         }
 
-        private static HttpListener Serve(byte[] body, out string url) {
-            string prefix = "http://127.0.0.1:" + FreePort() + "/";
-            url = prefix + "update.zip";
-            HttpListener server = new HttpListener();
-            server.Prefixes.Add(prefix);
+        /// <summary>
+        /// Serves body once from 127.0.0.1, over HTTPS with certificate, or over plain HTTP when it is null
+        /// </summary>
+        private static TcpListener Serve(byte[] body, X509Certificate2 certificate, out string url) {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
-            server.BeginGetContext(request => {
-                HttpListenerResponse response = server.EndGetContext(request).Response;
-                response.ContentLength64 = body.Length;
-                response.OutputStream.Write(body, 0, body.Length);
-                response.Close();
+            url = (certificate != null ? "https" : "http") + "://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/update.zip";
+            server.BeginAcceptTcpClient(accepted => {
+                using (TcpClient client = server.EndAcceptTcpClient(accepted)) {
+                    Stream stream = client.GetStream();
+                    if (certificate != null) {
+                        SslStream tls = new SslStream(stream);
+                        tls.AuthenticateAsServer(certificate);
+                        stream = tls;
+                    }
+                    StreamReader request = new StreamReader(stream);
+                    while (request.ReadLine() != "") {
+                    }
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    stream.Write(head, 0, head.Length);
+                    stream.Write(body, 0, body.Length);
+                }
             }, null);
             return server;
+        }
+
+        /// <summary>
+        /// Makes a self-signed certificate for 127.0.0.1 with openssl, as a PKCS#12 file that Mono reads
+        /// </summary>
+        private X509Certificate2 MakeCertificate() {
+            foreach (string arguments in new[] {
+                "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=127.0.0.1",
+                "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1" }) {
+                using (Process openssl = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = workDir, UseShellExecute = false })) {
+                    openssl.WaitForExit();
+                    Assert.Equal(0, openssl.ExitCode);
+                }
+            }
+            return new X509Certificate2(Path.Combine(workDir, "cert.pfx"), "");
         }
 
         private static int FreePort() {
