@@ -29,6 +29,7 @@ namespace ZennoRix.Tools {
             releaseDate = new DateTime(2017, 1, 12);
             bypassCode = 606224633;
             postponeDelay = new TimeSpan(3, 0, 0, 0);
+            nextReminder = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             updForm = new UpdateForm(calling_ass);
         }
 
@@ -70,15 +71,18 @@ namespace ZennoRix.Tools {
                         // so the prompt can repeat on the next check.
                         ShowUpdForm();
                     } else {
-                        // Declining postpones from the due time, not from now. For example, due at
-                        // 1000000 returns 1259200 (1000000 + 259200 seconds).
+                        // Declining postpones from the due time, not from now, unless that is still
+                        // past (due more than three days ago): then it postpones from now.
+                        if (nextReminder.Add(postponeDelay) <= a_currDT) {
+                            nextReminder = a_currDT;
+                        }
                         return ToUnixTime(nextReminder.Add(postponeDelay));
                     }
                 }
             }
 
             // Before releaseDate nothing assigns nextReminder in this call, so this returns the
-            // value kept from the previous call on this instance.
+            // value kept from the previous call on this instance, or 0 (none yet) on a new one.
             return ToUnixTime(nextReminder);
         }
 
