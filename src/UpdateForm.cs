@@ -46,7 +46,7 @@ namespace ZennoRix.Tools
             client.DownloadProgressChanged += new System.Net.DownloadProgressChangedEventHandler(ProgressChanged);
             isError = false;
 
-            this.Load += new EventHandler(CloseWindow);
+            this.Load += new EventHandler(StartDownload);
 
             this.FormClosing += new FormClosingEventHandler(OnCloseWindow);
         }
@@ -77,7 +77,7 @@ namespace ZennoRix.Tools
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void CloseWindow(object o, EventArgs p)
+        void StartDownload(object o, EventArgs p)
         {
             client.DownloadFileAsync(new Uri(_updateURL), _zipPath);
         }
