@@ -90,11 +90,11 @@ namespace ZennoRix.Tools {
             updForm.Show();
         }
 
-        private int ToUnixTime(DateTime o) {
-            DateTime p = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+        private int ToUnixTime(DateTime time) {
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             // Truncates toward negative infinity. The int result only covers dates up to early
             // 2038.
-            return (int)Math.Floor((o - p).TotalSeconds);
+            return (int)Math.Floor((time - epoch).TotalSeconds);
         }
 
         private static string GetStringById(int id) {

@@ -63,9 +63,9 @@ namespace ZennoRix.Tools
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void OnCloseWindow(object o, FormClosingEventArgs p)
+        void OnCloseWindow(object sender, FormClosingEventArgs e)
         {
-            if (p.CloseReason != CloseReason.UserClosing) return;
+            if (e.CloseReason != CloseReason.UserClosing) return;
 
             if (isError || !client.IsBusy) return; 
 
@@ -77,23 +77,23 @@ namespace ZennoRix.Tools
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void StartDownload(object o, EventArgs p)
+        void StartDownload(object sender, EventArgs e)
         {
             client.DownloadFileAsync(new Uri(_updateURL), _zipPath);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void ProgressChanged(object o, DownloadProgressChangedEventArgs p)
+        private void ProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            progressBar.Value = p.ProgressPercentage;
+            progressBar.Value = e.ProgressPercentage;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Completed(object o, AsyncCompletedEventArgs p)
+        private void Completed(object sender, AsyncCompletedEventArgs e)
         {
             // launcher.exe is started as it comes, so only an update fetched over HTTPS, which can't
             // be altered on the way, is unpacked; one over plain HTTP fails as a download error.
-            if (p.Error != null || new Uri(_updateURL).Scheme != Uri.UriSchemeHttps)
+            if (e.Error != null || new Uri(_updateURL).Scheme != Uri.UriSchemeHttps)
             {
                 isError = true;
                 if (requestClose) return;
@@ -117,19 +117,19 @@ namespace ZennoRix.Tools
                     zip.ExtractAll(root, ExtractExistingFileAction.OverwriteSilently);
                 }
 
-                string[] ret = Directory.GetFiles(root,"launcher.exe");
-                if (ret.Length > 0 && ret[0].EndsWith("launcher.exe"))
+                string[] launchers = Directory.GetFiles(root,"launcher.exe");
+                if (launchers.Length > 0 && launchers[0].EndsWith("launcher.exe"))
                 {
 
-                    Process.Start(ret[0]);
+                    Process.Start(launchers[0]);
                     Thread.Sleep(200);
                     RaiseCloseRequest(this, null);
                 }
 
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                MessageBox.Show(e.Message, m_rm.GetString("FATAL_PROBLEM"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, m_rm.GetString("FATAL_PROBLEM"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             this.Close();
@@ -156,11 +156,11 @@ namespace ZennoRix.Tools
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RaiseCloseRequest(object o, EventArgs p)
+        private void RaiseCloseRequest(object sender, EventArgs e)
         {
             if (OnMachCloseRequest != null)
             {
-                OnMachCloseRequest(o, p);
+                OnMachCloseRequest(sender, e);
             }
         }
     }
