@@ -3,9 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Drawing.Drawing2D;
-using System.Runtime.CompilerServices;
-using System.Text;
 using Ionic.Zip;
 using Newtonsoft.Json.Linq;
 using System.Threading;
@@ -28,11 +25,9 @@ namespace ZennoRix.Tools
         private CustomComponentRM m_rm;
         public ResourceManager GetRM
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return m_rm; }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public UpdateForm(Assembly calling_ass)
         {
             m_rm = new CustomComponentRM(calling_ass, typeof(HI8Default).Assembly, typeof(HI8Default));
@@ -51,7 +46,6 @@ namespace ZennoRix.Tools
             this.FormClosing += new FormClosingEventHandler(OnCloseWindow);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void parseJSON()
         {
             string jsonPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.json");
@@ -62,7 +56,6 @@ namespace ZennoRix.Tools
             _zipPath = (string)settings["zipPath"] ?? _zipPath;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void OnCloseWindow(object sender, FormClosingEventArgs e)
         {
             if (e.CloseReason != CloseReason.UserClosing) return;
@@ -76,19 +69,16 @@ namespace ZennoRix.Tools
             MessageBox.Show(m_rm.GetString("WAIT_UNTIL_COMPLETES"), m_rm.GetString("NOTIFY"), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         void StartDownload(object sender, EventArgs e)
         {
             client.DownloadFileAsync(new Uri(_updateURL), _zipPath);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             progressBar.Value = e.ProgressPercentage;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Completed(object sender, AsyncCompletedEventArgs e)
         {
             // launcher.exe is started as it comes, so only an update fetched over HTTPS, which can't
@@ -135,7 +125,6 @@ namespace ZennoRix.Tools
             this.Close();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void InitializeComponent()
         {
             ComponentResourceManager resources = m_rm;
@@ -155,7 +144,6 @@ namespace ZennoRix.Tools
             this.PerformLayout();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RaiseCloseRequest(object sender, EventArgs e)
         {
             if (OnMachCloseRequest != null)
