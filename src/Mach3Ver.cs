@@ -20,9 +20,7 @@ namespace ZennoRix.Tools
                 {
                     // If the key exists but has no VersionNo value, the fixed default string is
                     // returned.
-                    _mach3_ver =  (string)((is64Bits) ?
-                                localKey.GetValue("VersionNo", "61.165") :
-                                localKey.GetValue("VersionNo", "61.165"));
+                    _mach3_ver = (string)localKey.GetValue("VersionNo", "61.165");
                 }
                 return _mach3_ver;
             }
